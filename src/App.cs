@@ -1,0 +1,10 @@
+namespace CyvoTix {
+
+    public enum ResultadoCheck { 
+        SinRespuesta, 
+        Listo, 
+        AlDia,
+        SinNovedad,
+        Error 
+    }
+}
