@@ -123,6 +123,8 @@ namespace CyvoTix
 
             if (r.Estado == EstadoPaso.Ok && verificacion.Estado == EstadoPaso.Ok)
                 return Fin(true, "Bradaren actualizado a " + _rep.VersionFinal + ". Ya puede usarlo.");
+            if (r.Estado == EstadoPaso.Ok)
+                return Fin(false, verificacion.Detalle);
             return Fin(r.Estado != EstadoPaso.Error, r.Detalle);
         }
 

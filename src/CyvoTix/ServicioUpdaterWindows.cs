@@ -29,7 +29,8 @@ namespace CyvoTix
             {
                 if (sc.Status != ServiceControllerStatus.Running && sc.Status != ServiceControllerStatus.StartPending)
                     sc.Start();
-                sc.WaitForStatus(ServiceControllerStatus.Running, espera);
+                try { sc.WaitForStatus(ServiceControllerStatus.Running, espera); }
+                catch (System.ServiceProcess.TimeoutException) { }
                 return sc.Status == ServiceControllerStatus.Running;
             }
         }
